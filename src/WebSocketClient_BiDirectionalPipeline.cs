@@ -125,7 +125,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket
             int connectionAttempt = 1;
             // Any false from Connect is retried, so numberOfAttempts retries mean up to
             // numberOfAttempts + 1 tries in all.
-            Policy<bool> policy = Policy
+            AsyncPolicy<bool> policy = Policy
                 .HandleResult<bool>(result => result == false)
                 .WaitAndRetryAsync(
                     retryCount: numberOfAttempts,

@@ -422,7 +422,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket
                     if (!AuthValueValidator.ValidateValue(authValue))
                     {
                         this.Logger.LogError("OnValidateContext(WebListenerWebSocketServer): Could not validate cookie header value; context is unauthorized");
-                        errStatusCode = 2401;
+                        errStatusCode = 401;
                         statusDescription = "Unauthorized";
                         return false;
                     }
