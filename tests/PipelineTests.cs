@@ -85,10 +85,12 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket.Tests
         {
             await Host.BeginHostingAsync();
             bool disconnectCalled = false;
-            using var wrongSecret = _loopback.Client(Guid.NewGuid(), secret: "wrong");
+            var wrongSecretLog = new ListLogger();
+            using var wrongSecret = _loopback.Client(Guid.NewGuid(), wrongSecretLog, "wrong");
             using var noClientId = _loopback.Client(Guid.NewGuid(), clientIdKey: "otherKey");
 
             Assert.False(await wrongSecret.ConnectToHostAsync(0, info => disconnectCalled = true));
+            Assert.Contains(wrongSecretLog.Lines, l => l.Contains("status code '401'"));
             Assert.False(await noClientId.ConnectToHostAsync(0, info => disconnectCalled = true));
             Assert.False(disconnectCalled);
             Assert.Empty(Host.GetActiveClientIds());

@@ -111,6 +111,7 @@ namespace WebSocketExtensions
                     catch (Exception e)
                     {
                         _logger("WebSocket request failed: " + e, true);
+                        context.Response.Abort();
                     }
                 });
             }
