@@ -26,8 +26,6 @@ namespace WebSocketExtensions
             _maximumReceiveMessageSizeBytes = maximumReceiveMessageSizeBytes;
         }
 
-        public WebSocket Socket => _socket;
-
         public void Abort()
         {
             _socket.Abort();
