@@ -21,8 +21,9 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket
             CookieCollection cc = new CookieCollection();
             foreach (string c in Cookies)
             {
-                // A part with no '=' gives -1 here, and the Substring below then throws.
+                // A part with no '=' (such as the empty one after a trailing ';') holds no cookie.
                 int i = c.IndexOf('=');
+                if (i < 0) continue;
                 // Don't forget trimming to remove extra spaces.
                 cc.Add(new Cookie { Name = c.Substring(0, i).Trim(), Value = c.Substring(i + 1).Trim() });
             }

@@ -317,9 +317,9 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket
             {
                 await _wsServer.SendStringAsync(connectionId, MessagingConstants.PingMessage);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                _logger.LogError("Error Sending Ping {e}");
+                _logger.LogError(e, "Error Sending Ping {e}", e.Message);
             }
         }
 

@@ -57,7 +57,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket.Tests
         [Fact]
         public void CookieToolsParsesEveryCookieOfAHeader()
         {
-            var cookies = CookieTools.GetAllCookiesFromHeader("auth=abc==; clientId = 42 ;x=");
+            var cookies = CookieTools.GetAllCookiesFromHeader("auth=abc==; clientId = 42 ;flag; x=;");
             Assert.Equal(3, cookies.Count);
             Assert.Equal("abc==", cookies["auth"].Value);
             Assert.Equal("42", cookies["clientId"].Value);
