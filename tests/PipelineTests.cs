@@ -30,6 +30,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket.Tests
             var clientId = Guid.NewGuid();
             var client = _loopback.Client(clientId);
             Assert.True(await client.ConnectToHostAsync(0, info => { }));
+            await Loopback.Until(() => Host.GetActiveClientIds().Any());
             Assert.Equal(new[] { clientId }, Host.GetActiveClientIds());
             Assert.True(changes.TryTake(out var added, Wait));
             Assert.Equal(new[] { clientId }, added);
@@ -73,6 +74,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket.Tests
             using var client = _loopback.Client(clientId, clientLog);
             client.SetDataReceivedHandler((data, id) => throw new InvalidOperationException("client handler"));
             Assert.True(await client.ConnectToHostAsync(0, info => { }));
+            await Loopback.Until(() => Host.GetActiveClientIds().Any());
 
             await client.SendDataAsync(new byte[] { 1 });
             await Host.SendDataAsync(new byte[] { 2 }, clientId);
@@ -104,6 +106,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket.Tests
             var disconnects = new BlockingCollection<DisconnectEventInfo>();
             using var client = _loopback.Client(clientId);
             Assert.True(await client.ConnectToHostAsync(0, disconnects.Add));
+            await Loopback.Until(() => Host.GetActiveClientIds().Any());
 
             Assert.True(Host.RemoveActiveClient(clientId));
             Assert.True(disconnects.TryTake(out var info, Wait));
@@ -121,6 +124,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket.Tests
             using var second = _loopback.Client(Guid.NewGuid());
             Assert.True(await first.ConnectToHostAsync(0, disconnects.Add));
             Assert.True(await second.ConnectToHostAsync(0, disconnects.Add));
+            await Loopback.Until(() => Host.GetActiveClientIds().Count() == 2);
 
             Host.Abort();
             for (int i = 0; i < 2; i++)
@@ -159,6 +163,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket.Tests
             var disconnects = new BlockingCollection<DisconnectEventInfo>();
             using var client = _loopback.Client(Guid.NewGuid());
             Assert.True(await client.ConnectToHostAsync(0, disconnects.Add));
+            await Loopback.Until(() => Host.GetActiveClientIds().Any());
 
             Host.Dispose();
             Assert.True(disconnects.TryTake(out _, Wait));
