@@ -204,7 +204,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket
                 {
                     // Only the text "ping" counts as keep-alive; other text is logged and does not
                     // reset the health clock.
-                    if (e.Data != "ping")
+                    if (e.Data != MessagingConstants.PingMessage)
                     {
                         _logger.LogError($"Received String message non Ping {e.Data}");
                         return;
@@ -217,7 +217,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket
                             return;
                         // The reply is "ACK", which the host side expects as the answer to its
                         // ping.
-                        await client.SendStringAsync("ACK"); //this triggers the host's MessageHandler
+                        await client.SendStringAsync(MessagingConstants.AcknowledgeMessage); //this triggers the host's MessageHandler
                     });
                 };
 
