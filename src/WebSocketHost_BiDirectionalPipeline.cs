@@ -335,7 +335,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket
             public Action<Guid> MessageReceivedHandler { get; set; }
 
             SemaphoreQueue _handlerSemaphore;
-            private Guid _connectionId = Guid.Empty;
+            private Guid _clientId = Guid.Empty;
 
             public MessagePassingWSServerBehavior(ConcurrentDictionary<Guid, string> clientConnectionIds, int maxConcurrentHandlers = 20)
             {
@@ -351,7 +351,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket
                       var data = e.Data;
                       try
                       {
-                          await Handler.Invoke(data, this._connectionId);
+                          await Handler.Invoke(data, this._clientId);
                       }
                       catch (Exception ex)
                       {
@@ -438,7 +438,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket
                             this.Logger.LogError("ClientsChangedHandler threw an unhandled exception during context validation: " + ex.ToString());
                         }
                     });
-                    this._connectionId = clientId;
+                    this._clientId = clientId;
                     return true;
                 }
                 catch (Exception ex)
