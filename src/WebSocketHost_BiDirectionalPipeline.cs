@@ -50,8 +50,7 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket
         {
             var env = Environment.GetEnvironmentVariable("KLHealthTimerDisabled", EnvironmentVariableTarget.User) ??
                Environment.GetEnvironmentVariable("KLHealthTimerDisabled", EnvironmentVariableTarget.Process) ??
-                Environment.GetEnvironmentVariable("KLHealthTimerDisabled", EnvironmentVariableTarget.Machine) ??
-                null;
+                Environment.GetEnvironmentVariable("KLHealthTimerDisabled", EnvironmentVariableTarget.Machine);
             return !String.IsNullOrWhiteSpace(env) && env == "true";
         }
 
@@ -235,7 +234,6 @@ namespace DRAROLIO.Communication.Pipeline.NetCoreWebSocket
             else
             {
                 var connectionIds = this._wsServer.GetActiveConnectionIds();
-                sendTasks = new List<Task>();
                 foreach (var connId in connectionIds)
                 {
                     var sendTask = this._enqueueForSend(connId, data, ct);
